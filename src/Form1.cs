@@ -1396,6 +1396,9 @@ namespace EllaTro
                _Installed = true;
                return TState.StateVCOMAskRestartSystem;
 
+            case TEvent.EvButton3: //3
+               return TState.StateVCOMExit;
+
             default:
                break;
 

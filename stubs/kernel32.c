@@ -5,6 +5,8 @@
  * - CreateFile("\\.\COMn") opens the port COMn as SerialPort does; DeviceIoControl hands
  *   the request to ioctl() on that handle;
  * - ioctl(): the modem line requests that a pty refuses succeed, so SerialPort.Open works;
+ * - poll(): a wait with no time limit for data on a non-blocking port that has none ends at
+ *   once, so SerialPort.ReadExisting returns "" as on Windows, where Mono would wait for data;
  * - access() and execve(): a .bat file is run by the batch runner winbat (on PATH).
  */
 #define _GNU_SOURCE
@@ -15,6 +17,7 @@
 #include <stdint.h>
 #include <string.h>
 #include <strings.h>
+#include <poll.h>
 #include <sys/ioctl.h>
 #include <unistd.h>
 
@@ -48,6 +51,24 @@ int ioctl(int fd, unsigned long request, ...)
       result = 0;
    }
    return result;
+}
+
+/* a port's wait for data with no time limit ends at once when no data has come */
+int poll(struct pollfd *fds, nfds_t count, int timeout)
+{
+   static int (*real_poll)(struct pollfd *, nfds_t, int);
+   int pending = 0;
+   if (!real_poll)
+   {
+      real_poll = (int (*)(struct pollfd *, nfds_t, int))dlsym(RTLD_NEXT, "poll");
+   }
+   if (count == 1 && timeout < 0 && fds[0].events == POLLIN && isatty(fds[0].fd)
+      && (fcntl(fds[0].fd, F_GETFL) & O_NONBLOCK) && ioctl(fds[0].fd, FIONREAD, &pending) == 0 && pending == 0)
+   {
+      fds[0].revents = POLLIN;
+      return 1;
+   }
+   return real_poll(fds, count, timeout);
 }
 
 /* open a device: "\\.\COMn" is the port COMn in the working directory; -1 on failure */
