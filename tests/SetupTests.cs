@@ -196,6 +196,7 @@ namespace EllaTro.Tests
          Assert.True(File.Exists(copy));
          Assert.Equal("\"" + copy + "\" -ci", setup.RunOnce);
          Assert.DoesNotContain(Host.Files.Skip(6), file => File.Exists(Path.Combine(Host.Folder, file)));
+         Host.Wait(() => Host.Read("restarts.log") != "");
          Assert.EndsWith(" shutdown /r /t 0\n", Host.Read("restarts.log"));
          Assert.Equal("The system is restarting ...", setup.Message);
       }
@@ -247,6 +248,7 @@ namespace EllaTro.Tests
          setup.Click("Restart");
          Assert.Equal("Restart", setup.Box());
          setup.CloseBox();
+         Host.Wait(() => Host.Read("restarts.log") != "");
          Assert.EndsWith(" shutdown /r /t 0\n", Host.Read("restarts.log"));
       }
    }
