@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -22,10 +23,10 @@ namespace EllaTro.Tests
       public static readonly String FilterFile = Environment.SystemDirectory + "\\aevcomfilter.sys";
 
       /// <summary>
-      /// the files that the host and the setup write in the host folder
+      /// the files of the driver package that the setup writes in temp
       /// </summary>
-      public static readonly String[] Files = { "devices.txt", "services.txt", "certificates.txt", "restarts.log", "EllaTro.exe", "_delete_.bat",
-         "ixvirenvcom.cat", "IxviRenVCOM.dll", "IxviRenVCOM.inf", "devcon.exe", "WudfUpdate_01011.dll", "MBSwCert.cer", "certmgr.exe", "aevcomfilter.sys" };
+      public static readonly String[] Package = { "ixvirenvcom.cat", "IxviRenVCOM.dll", "IxviRenVCOM.inf", "devcon.exe",
+         "WudfUpdate_01011.dll", "MBSwCert.cer", "certmgr.exe", "aevcomfilter.sys" };
 
       /// <summary>
       /// a host with no device, service, certificate, driver package, restart or file of the setup
@@ -35,7 +36,7 @@ namespace EllaTro.Tests
          Assert.True(Folder != null, "run the tests through stubs/winhost");
          Run("vcomport", "stop");
          Directory.SetCurrentDirectory(Folder);
-         foreach (String file in Files)
+         foreach (String file in Package.Concat(new[] { "devices.txt", "services.txt", "certificates.txt", "restarts.log", "EllaTro.exe", "_delete_.bat" }))
          {
             if (Directory.Exists(file))
             {

@@ -13,9 +13,13 @@ namespace EllaTro.Tests
    public class SetupTests : IDisposable
    {
       /// <summary>
-      /// setups started by the test, and their domains
+      /// setups started by the test
       /// </summary>
       private readonly List<Setup> _Setups = new List<Setup>();
+
+      /// <summary>
+      /// their application domains
+      /// </summary>
       private readonly List<AppDomain> _Domains = new List<AppDomain>();
 
       /// <summary>
@@ -54,7 +58,6 @@ namespace EllaTro.Tests
          _Setups.Add(Setup.Start(_Domains, exe, args));
          return _Setups[_Setups.Count - 1];
       }
-
 
       [Fact]
       public void Start_WithoutDevice_AsksToInstall_AndCancelEnds()
@@ -104,8 +107,7 @@ namespace EllaTro.Tests
          Assert.True(File.Exists(Path.Combine(Host.Folder, "IxviRenVCOM.inf")));
          setup.Click("Cancel");
          Assert.True(setup.Ended(5000));
-         Assert.False(File.Exists(Path.Combine(Host.Folder, "IxviRenVCOM.inf")));
-         Assert.False(File.Exists(Path.Combine(Host.Folder, "devcon.exe")));
+         Assert.DoesNotContain(Host.Package, file => File.Exists(Path.Combine(Host.Folder, file)));
       }
 
       [Fact]
@@ -195,7 +197,7 @@ namespace EllaTro.Tests
          String copy = Path.Combine(Host.Folder, "EllaTro.exe");
          Assert.True(File.Exists(copy));
          Assert.Equal("\"" + copy + "\" -ci", setup.RunOnce);
-         Assert.DoesNotContain(Host.Files.Skip(6), file => File.Exists(Path.Combine(Host.Folder, file)));
+         Assert.DoesNotContain(Host.Package, file => File.Exists(Path.Combine(Host.Folder, file)));
          Host.Wait(() => Host.Read("restarts.log") != "");
          Assert.EndsWith(" shutdown /r /t 0\n", Host.Read("restarts.log"));
          Assert.Equal("The system is restarting ...", setup.Message);
