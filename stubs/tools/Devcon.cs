@@ -108,7 +108,7 @@ namespace WinTools
       {
          List<String[]> devices = Host.Read(Devices);
          List<String[]> matching = devices.FindAll(d => Inf.SameId(d[1], hwid));
-         devices.RemoveAll(d => Inf.SameId(d[1], hwid));
+         devices.RemoveAll(matching.Contains);
          Host.Write(Devices, devices);
          foreach (String[] device in matching)
          {
