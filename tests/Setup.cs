@@ -51,7 +51,7 @@ namespace EllaTro.Tests
       /// </summary>
       public void Run(String exe, String[] args)
       {
-         // RunOnce as a restart leaves it: Mono's registry, read and cached by each domain
+         // no RunOnce value before the run: each domain reads Mono's registry once and keeps it, so it is cleared and read here
          using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RunOnceKey))
          {
             key.DeleteValue("EllaTro", false);
@@ -95,7 +95,7 @@ namespace EllaTro.Tests
       /// </summary>
       public String Buttons
       {
-         get { return String.Join("|", new[] { "button1", "button2", "button3" }.Select(Control).Where(b => b.Visible).Select(b => b.Text)); }
+         get { return String.Join("|", VisibleButtons().Select(b => b.Text)); }
       }
 
       /// <summary>
@@ -125,8 +125,7 @@ namespace EllaTro.Tests
       /// </summary>
       public void Click(String text)
       {
-         Button button = (Button)new[] { "button1", "button2", "button3" }.Select(Control).Single(b => b.Visible && b.Text == text);
-         Send(button.PerformClick);
+         Send(((Button)VisibleButtons().Single(b => b.Text == text)).PerformClick);
       }
 
       /// <summary>
@@ -135,18 +134,18 @@ namespace EllaTro.Tests
       public String Box()
       {
          Form box = null;
-         Host.Wait(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null);
+         Host.Wait(() => (box = OpenBox(null)) != null);
          return box == null ? null : (String)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
       }
 
       /// <summary>
-      /// close the open message box with its button, and wait until the step goes on to its end or to the next box
+      /// close the open message box with its button, and wait until the step goes on (its end may come a little later)
       /// </summary>
       public void CloseBox()
       {
-         Form box = Application.OpenForms.Cast<Form>().First(f => f.GetType().Name == "MessageBoxForm");
+         Form box = OpenBox(null);
          Send(box.Controls.OfType<Button>().Single(b => b.Visible).PerformClick);
-         Host.Wait(() => !Application.OpenForms.Cast<Form>().Contains(box));
+         Host.Wait(() => OpenBox(null) != box);
          Send(() => { });
       }
 
@@ -176,6 +175,22 @@ namespace EllaTro.Tests
       private Control Control(String name)
       {
          return (Control)_Form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_Form);
+      }
+
+      /// <summary>
+      /// the open message box other than that one, or null
+      /// </summary>
+      private static Form OpenBox(Form except)
+      {
+         return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f != except);
+      }
+
+      /// <summary>
+      /// the window's visible buttons, from the left
+      /// </summary>
+      private System.Collections.Generic.IEnumerable<Control> VisibleButtons()
+      {
+         return new[] { "button1", "button2", "button3" }.Select(Control).Where(b => b.Visible);
       }
 
       /// <summary>

@@ -246,6 +246,7 @@ namespace EllaTro.Tests
          setup.CloseBox();
          Assert.Equal("Install driver", setup.Box());
          setup.CloseBox();
+         Host.Wait(() => setup.Buttons != "");
          Assert.Equal("Restart|Cancel", setup.Buttons);
          setup.Click("Restart");
          Assert.Equal("Restart", setup.Box());
