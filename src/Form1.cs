@@ -67,7 +67,7 @@ namespace EllaTro
       /// <summary>
       /// Operation result: File Save Error
       /// </summary>
-      private static Int32 RESULT_FILE_SAVE_ERROR = -2;
+      private static Int32 RESULT_FILE_SAVE_ERROR = -3;
 
       /// <summary>
       /// debug mode (command line -d)
@@ -1512,6 +1512,7 @@ namespace EllaTro
                         //add rerun to windows
                         RegistryKey Key = Registry.LocalMachine.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\RunOnce");
                         Key.SetValue(Application.ProductName, "\"" + tempname + "\"" + opts, RegistryValueKind.String);
+                        Key.Close();
                      }
                      catch (Exception)
                      {
@@ -1792,7 +1793,9 @@ namespace EllaTro
                      winInfo = ds;
                   }
                }
+               queryObj.Dispose();
             }
+            searcher.Dispose();
          }
          catch (ManagementException e)
          {
@@ -1893,10 +1896,11 @@ namespace EllaTro
 
                if (res == RESULT_OK)
                {
+                  FileStream fs = null;
                   try
                   {
                      BinaryReader br = new BinaryReader(stream);
-                     FileStream fs = new FileStream(folder + Resources[i + 1], FileMode.Create);
+                     fs = new FileStream(folder + Resources[i + 1], FileMode.Create);
                      BinaryWriter bw = new BinaryWriter(fs);
                      byte[] ba = new byte[stream.Length];
                      stream.Read(ba, 0, ba.Length);
@@ -1909,7 +1913,15 @@ namespace EllaTro
                   {
                      res = RESULT_FILE_SAVE_ERROR;
                   }
+                  finally
+                  {
+                     if (fs != null)
+                     {
+                        fs.Close();
+                     }
+                  }
                }
+               stream.Close();
             }
             else
             {
@@ -1921,15 +1933,18 @@ namespace EllaTro
       }
 
       /// <summary>
-      /// periodic timer used to update the message
+      /// periodic timer used to update the message (on the main form's thread)
       /// </summary>
       private static void StatusTimerExe(Object par)
       {
-         _ShowStatus();
+         if (_WaitMessage != "")
+         {
+            _MainForm.BeginInvoke(_ShowStatus);
+         }
       }
 
       /// <summary>
-      /// called by status timer
+      /// called by status timer, on the main form's thread
       /// </summary>
       private static void ShowStatusExe()
       {

@@ -35,6 +35,11 @@ namespace EllaTro.Tests
       private readonly ManualResetEvent _Idle = new ManualResetEvent(false);
 
       /// <summary>
+      /// set when the message is changed on a thread other than the window's
+      /// </summary>
+      private bool _MessageOffThread;
+
+      /// <summary>
       /// start the exe with the command line in a new domain, added to the list, and wait for its first screen
       /// </summary>
       public static Setup Start(System.Collections.Generic.List<AppDomain> domains, String exe, params String[] args)
@@ -74,6 +79,7 @@ namespace EllaTro.Tests
          _Program.Start();
          _Idle.WaitOne(10000);
          _Form = Application.OpenForms.Cast<Form>().First(f => f.GetType().Name == "Form1");
+         Control("lblMessage").TextChanged += (sender, e) => _MessageOffThread |= Thread.CurrentThread != _Program;
       }
 
       /// <summary>
@@ -88,6 +94,14 @@ namespace EllaTro.Tests
       public String Message
       {
          get { return Control("lblMessage").Text; }
+      }
+
+      /// <summary>
+      /// true when the message has been changed on a thread other than the window's
+      /// </summary>
+      public bool MessageOffThread
+      {
+         get { return _MessageOffThread; }
       }
 
       /// <summary>

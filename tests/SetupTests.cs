@@ -141,7 +141,7 @@ namespace EllaTro.Tests
          Setup setup = Start();
          setup.Click("Install >");
 
-         Assert.Equal("Error -2 occurred.\n", setup.Message);
+         Assert.Equal("Error -3 occurred.\n", setup.Message);
          Assert.Equal("Cancel", setup.Buttons);
          setup.Click("Cancel");
          Assert.True(setup.Ended(5000));
@@ -241,6 +241,7 @@ namespace EllaTro.Tests
          Assert.Equal("Install filter '" + Host.FilterFile + "'", setup.Box());
          Thread.Sleep(1500);
          Assert.Matches("^Installing driver \\.+$", setup.Message);
+         Assert.False(setup.MessageOffThread);
          setup.CloseBox();
          Assert.Equal("[SC] CreateService SUCCESS\r\n", setup.Box());
          setup.CloseBox();

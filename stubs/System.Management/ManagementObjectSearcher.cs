@@ -10,7 +10,7 @@ namespace System.Management
    /// <summary>
    /// runs a WMI query against the stand-in host
    /// </summary>
-   public class ManagementObjectSearcher
+   public class ManagementObjectSearcher : System.ComponentModel.Component
    {
       /// <summary>
       /// WMI class named by the query
@@ -57,7 +57,7 @@ namespace System.Management
    /// <summary>
    /// one WMI object: a device of the host
    /// </summary>
-   public class ManagementObject
+   public class ManagementObject : System.ComponentModel.Component
    {
       /// <summary>
       /// device caption
