@@ -351,7 +351,7 @@ namespace EllaTro
          /// </summary>
          public bool RunEvent
          {
-            get { bool res; res = _RunEvent; _RunEvent = false; return res; }
+            get { bool res = _RunEvent; _RunEvent = false; return res; }
             set { _RunEvent = value; }
          }
 
@@ -681,9 +681,7 @@ namespace EllaTro
                                        _Transiction[(Int32)TState.StateIdle].StoreInfo[(Int32)TIdleInfo.VCOMInfFile] = inffile;
                                     }
 
-                                    bool filterok = CheckFilterDriver();
-                                    String strfilter = filterok ? "T" : "F";
-                                    _Transiction[(Int32)TState.StateIdle].StoreInfo[(Int32)TIdleInfo.VCOMFilterFound] = strfilter;
+                                    _Transiction[(Int32)TState.StateIdle].StoreInfo[(Int32)TIdleInfo.VCOMFilterFound] = CheckFilterDriver() ? "T" : "F";
 
                                     if (G_Debug)
                                     {
@@ -1674,8 +1672,7 @@ namespace EllaTro
       /// </summary>
       private void ButtonClick(TEvent ev)
       {
-         TState retState = _CurrentState;
-         retState = _Transiction[(Int32)_CurrentState].RunState(ev);
+         TState retState = _Transiction[(Int32)_CurrentState].RunState(ev);
 
          while (retState != _CurrentState)
          {
@@ -1899,15 +1896,12 @@ namespace EllaTro
                   FileStream fs = null;
                   try
                   {
-                     BinaryReader br = new BinaryReader(stream);
                      fs = new FileStream(folder + Resources[i + 1], FileMode.Create);
                      BinaryWriter bw = new BinaryWriter(fs);
                      byte[] ba = new byte[stream.Length];
                      stream.Read(ba, 0, ba.Length);
                      bw.Write(ba);
-                     br.Close();
                      bw.Close();
-                     stream.Close();
                   }
                   catch (Exception)
                   {
