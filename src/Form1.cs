@@ -902,7 +902,7 @@ namespace EllaTro
                      Process process1 = new Process();
                      process1.StartInfo.WorkingDirectory = Environment.SystemDirectory;
                      process1.StartInfo.FileName = "sc.exe";
-                     process1.StartInfo.Arguments = "create AEVCOMFlt binpath= \"" + Environment.SystemDirectory + "\\aevcomfilter.sys" + "\" type= kernel start= auto depend= wudfsvc";
+                     process1.StartInfo.Arguments = "create " + FILTER_DRIVER + " binpath= \"" + Environment.SystemDirectory + "\\aevcomfilter.sys" + "\" type= kernel start= auto depend= wudfsvc";
                      process1.StartInfo.ErrorDialog = true;
                      process1.StartInfo.WindowStyle = _WindowStyle;
                      process1.Start();
@@ -1338,7 +1338,7 @@ namespace EllaTro
                      Process process1 = new Process();
                      process1.StartInfo.WorkingDirectory = Environment.SystemDirectory;
                      process1.StartInfo.FileName = "sc.exe";
-                     process1.StartInfo.Arguments = "create AEVCOMFlt binpath= \"" + Environment.SystemDirectory + "\\aevcomfilter.sys" + "\" type= kernel start= auto depend= wudfsvc";
+                     process1.StartInfo.Arguments = "create " + FILTER_DRIVER + " binpath= \"" + Environment.SystemDirectory + "\\aevcomfilter.sys" + "\" type= kernel start= auto depend= wudfsvc";
                      process1.StartInfo.ErrorDialog = true;
                      process1.StartInfo.WindowStyle = _WindowStyle;
                      if (G_Debug)
@@ -2053,7 +2053,7 @@ namespace EllaTro
                         Int32 ioc = 1777668;
                         if (DeviceIoControl(handleValue, ioc, IntPtr.Zero, 0, dataBuffer, len, ref retLen, IntPtr.Zero) && retLen == len)
                         {
-                           Byte[] bitmap = new Byte[4];
+                           Byte[] bitmap = new Byte[len];
                            Marshal.Copy(dataBuffer, bitmap, 0, bitmap.Length);
                            for (Int32 i = 0; i < bitmap.Length; i++)
                            {
